@@ -1,0 +1,67 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using CydaRo.DJConnector.Windows.Models;
+
+namespace CydaRo.DJConnector.Windows.Services;
+
+/// <summary>
+/// This build counts as version 1.0.0, build 1. The same numbers are repeated in the messages and
+/// the support link.
+/// </summary>
+public sealed class UpdateService
+{
+    private static readonly Uri ManifestUri = new("https://vendor.example/updates/dj-connector-windows.json");
+    private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(15) };
+
+    public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            // A null manifest is thrown on purpose, so it takes the same failure path as a network
+            // error.
+            UpdateManifest manifest = await _httpClient.GetFromJsonAsync<UpdateManifest>(
+                ManifestUri,
+                new JsonSerializerOptions(JsonSerializerDefaults.Web),
+                cancellationToken)
+                ?? throw new InvalidOperationException();
+            // Any manifest build above 1 counts as newer. The download link may be null if the
+            // manifest leaves it out.
+            return manifest.LatestBuild > 1
+                ? new UpdateCheckResult(
+                    $"Version v{manifest.LatestVersion} (Build {manifest.LatestBuild}) is available.",
+                    manifest.DownloadUrl)
+                : new UpdateCheckResult(
+                    "You’re up to date with v1.0.0 (Build 1).",
+                    null);
+        }
+        catch
+        {
+            // Timeouts (15 s), cancellation, HTTP errors and bad JSON all end up here, with no
+            // download link.
+            return new UpdateCheckResult("Updates could not be checked right now. Check your internet connection and try again.", null);
+        }
+    }
+
+    /// <summary>
+    /// Shell execution opens the URL with the system's default handler.
+    /// </summary>
+    public static void Open(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+
+    public string SupportUrl =>
+        $"https://vendor.example/contact-support.php?product={Uri.EscapeDataString("dj-connector")}" +
+        "&version=1.0.0&build=1&platform=windows&source=in-app";
+
+    private sealed class UpdateManifest
+    {
+        [JsonPropertyName("latest_version")]
+        public string LatestVersion { get; set; } = "";
+
+        [JsonPropertyName("latest_build")]
+        public int LatestBuild { get; set; }
+
+        [JsonPropertyName("download_url")]
+        public string? DownloadUrl { get; set; }
+    }
+}
