@@ -149,7 +149,7 @@ public sealed class CommandRouter
                 if (wasPlaying) message = "Deck was already marked as playing.";
                 else
                 {
-                    ok = await _transport.SendAsync(TransportAction.Play, deck, cancellationToken: cancellationToken);
+                    ok = await _transport.SendAsync(TransportAction.TogglePlayPause, deck, cancellationToken: cancellationToken);
                     playing = ok;
                     nextState = ok ? "playing" : nextState;
                     message = ok ? $"Play sent to the {deck.ToString().ToLowerInvariant()} deck." : "The DJ software connection is not ready.";
@@ -159,9 +159,9 @@ public sealed class CommandRouter
                 if (!wasPlaying) message = "Deck was already marked as paused.";
                 else
                 {
-                    // This sends the same Play action as play does. The wasPlaying guard keeps it
+                    // This sends the same TogglePlayPause action as play does. The wasPlaying guard keeps it
                     // from reaching a deck believed paused.
-                    ok = await _transport.SendAsync(TransportAction.Play, deck, cancellationToken: cancellationToken);
+                    ok = await _transport.SendAsync(TransportAction.TogglePlayPause, deck, cancellationToken: cancellationToken);
                     playing = ok ? false : wasPlaying;
                     nextState = ok ? "paused" : nextState;
                     message = ok ? $"Pause sent to the {deck.ToString().ToLowerInvariant()} deck." : "The DJ software connection is not ready.";
@@ -170,12 +170,12 @@ public sealed class CommandRouter
             case RemoteCommand.Advance:
                 if (wasPlaying)
                 {
-                    ok = await _transport.SendAsync(TransportAction.Play, deck, cancellationToken: cancellationToken);
+                    ok = await _transport.SendAsync(TransportAction.TogglePlayPause, deck, cancellationToken: cancellationToken);
                     // Waits 320 ms on VirtualDJ and 140 ms otherwise between pausing and loading.
                     // A cancelled token throws here instead of producing a result.
                     if (ok) await Task.Delay(_platform == DjPlatform.VirtualDj ? 320 : 140, cancellationToken);
                 }
-                if (ok) ok = await _transport.SendAsync(TransportAction.LoadNext, deck, cancellationToken: cancellationToken);
+                if (ok) ok = await _transport.SendAsync(TransportAction.AdvanceAndLoad, deck, cancellationToken: cancellationToken);
                 // A successful advance always leaves the deck loaded but not playing, whatever its
                 // earlier state.
                 playing = false;
@@ -185,13 +185,13 @@ public sealed class CommandRouter
             case RemoteCommand.PlayNext:
                 if (wasPlaying)
                 {
-                    ok = await _transport.SendAsync(TransportAction.Play, deck, cancellationToken: cancellationToken);
+                    ok = await _transport.SendAsync(TransportAction.TogglePlayPause, deck, cancellationToken: cancellationToken);
                     if (ok) await Task.Delay(_platform == DjPlatform.VirtualDj ? 320 : 140, cancellationToken);
                 }
-                if (ok) ok = await _transport.SendAsync(TransportAction.LoadNext, deck, cancellationToken: cancellationToken);
+                if (ok) ok = await _transport.SendAsync(TransportAction.AdvanceAndLoad, deck, cancellationToken: cancellationToken);
                 // A fixed 350 ms pause separates loading the next song from starting it.
                 if (ok) await Task.Delay(350, cancellationToken);
-                if (ok) ok = await _transport.SendAsync(TransportAction.Play, deck, cancellationToken: cancellationToken);
+                if (ok) ok = await _transport.SendAsync(TransportAction.TogglePlayPause, deck, cancellationToken: cancellationToken);
                 playing = ok;
                 nextState = ok ? "playing" : nextState;
                 message = ok ? $"Advanced and started the next prepared song on the {deck.ToString().ToLowerInvariant()} deck." : "The DJ software connection is not ready.";

@@ -2,7 +2,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Collections.Concurrent;
-using CydaRo.DJConnector.Models;
+using CydaRo.DJConnector.Windows.Models;
 
 namespace CydaRo.DJConnector.Windows.Services;
 

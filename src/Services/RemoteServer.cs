@@ -11,7 +11,7 @@ public sealed class RemoteServer : IDisposable
 {
     /// <summary>
     /// Web defaults read property names case-insensitively and write camelCase, so "code", "script"
-    /// and "deck" bind to the records below.
+    /// (or "text") and "deck" bind to the records below.
     /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly DjPlatform _platform;
@@ -106,7 +106,7 @@ public sealed class RemoteServer : IDisposable
             var pairedRole = value is null ? null : _router.Pair(value.Code ?? "");
             return pairedRole is null
                 ? HttpResponse.Json(403, new { success = false, message = "That pairing code is not correct." })
-                : HttpResponse.Json(200, new { success = true, role = pairedRole, leftState = _router.ExpectedState(DeckSide.Left), rightState = _router.ExpectedState(DeckSide.Right), leftVolume = _router.ExpectedVolume(DeckSide.Left), rightVolume = _router.ExpectedVolume(DeckSide.Right), scriptRevision = _router.WeddingScriptSnapshot().Revision, message = "Paired with the " + ProductInfo.PlatformName(_platform) + " connector." });
+                : HttpResponse.Json(200, new { success = true, token = pairedRole, leftState = _router.ExpectedState(DeckSide.Left), rightState = _router.ExpectedState(DeckSide.Right), leftVolume = _router.ExpectedVolume(DeckSide.Left), rightVolume = _router.ExpectedVolume(DeckSide.Right), scriptRevision = _router.WeddingScriptSnapshot().Revision, message = "Paired with the " + ProductInfo.PlatformName(_platform) + " connector." });
         }
 
         // Every route below this check needs a paired bearer token, so the pairing route and the
@@ -128,9 +128,11 @@ public sealed class RemoteServer : IDisposable
             if (request.Body.Length > 200000)
                 return HttpResponse.Json(400, new { success = false, message = "The wedding script is too large." });
             var value = request.ReadJson<ScriptRequest>();
-            // An absent script field is refused, but an empty string is saved.
-            if (value?.Script is null) return HttpResponse.Json(400, new { success = false, message = "The wedding script could not be saved." });
-            var revision = _router.UpdateWeddingScript(value.Script);
+            // The script arrives as "script" or, as the self-test posts it, "text". An absent field
+            // is refused, but an empty string is saved.
+            var script = value?.Script ?? value?.Text;
+            if (script is null) return HttpResponse.Json(400, new { success = false, message = "The wedding script could not be saved." });
+            var revision = _router.UpdateWeddingScript(script);
             return HttpResponse.Json(200, new { success = true, revision, message = "Wedding script sent to paired devices." });
         }
 
@@ -217,7 +219,7 @@ public sealed class RemoteServer : IDisposable
     }
 
     private sealed record PairRequest(string? Code);
-    private sealed record ScriptRequest(string? Script);
+    private sealed record ScriptRequest(string? Script, string? Text);
     private sealed record CommandRequest(string? Command, string? Deck, int? Percent);
 
     /// <summary>

@@ -19,7 +19,7 @@ public static class SelfTestRunner
         string folder = Path.Combine(Path.GetTempPath(), $"gq-cue-test-{Guid.NewGuid():N}");
         try
         {
-            foreach (DjPlatform platform in new[] { DjPlatform.Serato, DjPlatform.VirtualDj })
+            foreach (DjPlatform platform in new[] { DjPlatform.SeratoDjPro, DjPlatform.VirtualDj })
             {
                 // The override path keeps the test's pairing code, tokens and script out of the
                 // real per-platform settings file.

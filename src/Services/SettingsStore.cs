@@ -101,15 +101,15 @@ public sealed class GlobalSettingsStore
     {
         try
         {
-            if (!File.Exists(AppPaths.GlobalSettingsPath)) return DjPlatform.Serato;
+            if (!File.Exists(AppPaths.GlobalSettingsPath)) return DjPlatform.SeratoDjPro;
             Dictionary<string, string>? values = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(AppPaths.GlobalSettingsPath), JsonOptions);
             return values is not null
                 && values.TryGetValue("selectedPlatform", out string? value)
                 && Enum.TryParse(value, true, out DjPlatform platform)
                     ? platform
-                    : DjPlatform.Serato;
+                    : DjPlatform.SeratoDjPro;
         }
-        catch { return DjPlatform.Serato; }
+        catch { return DjPlatform.SeratoDjPro; }
     }
 
     public void SaveSelectedPlatform(DjPlatform platform)

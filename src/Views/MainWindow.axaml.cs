@@ -18,6 +18,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CydaRo.DJConnector.Windows.ViewModels;
 using NAudio.Midi;
 
 namespace CydaRo.DJConnector.Windows.Views;
@@ -29,6 +30,15 @@ public partial class MainWindow : Window
     /// renamed, every icon and bitmap load below fails when the window is built.
     /// </summary>
     private const string AssetBase = "avares://DORNEVAN Bunny DJ Connector/Assets/";
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        var viewModel = new MainWindowViewModel();
+        DataContext = viewModel;
+        // Closing the window stops the remote server and releases the DJ software connection.
+        Closed += (_, _) => viewModel.Shutdown();
+    }
 
     /// <summary>
     /// The whole tree is built in code, so every string below is a binding path or command name on

@@ -1,0 +1,7 @@
+namespace CydaRo.DJConnector.Windows.Models;
+
+public enum DeckSide
+{
+    Left,
+    Right
+}

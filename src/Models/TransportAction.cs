@@ -1,0 +1,9 @@
+namespace CydaRo.DJConnector.Windows.Models;
+
+public enum TransportAction
+{
+    TogglePlayPause,
+    AdvanceAndLoad,
+    Stop,
+    SetVolume
+}
