@@ -12,7 +12,13 @@ namespace CydaRo.DJConnector.Windows.Services;
 /// </summary>
 public sealed class UpdateService
 {
-    private static readonly Uri ManifestUri = new("https://vendor.example/updates/dj-connector-windows.json");
+    /// <summary>
+    /// The environment variable CYDARO_UPDATE_MANIFEST_URL, when set, points the check at another
+    /// manifest, such as one served from this machine.
+    /// </summary>
+    private static Uri ManifestUri => new(Environment.GetEnvironmentVariable("CYDARO_UPDATE_MANIFEST_URL") is { Length: > 0 } url
+        ? url
+        : "https://vendor.example/updates/dj-connector-windows.json");
     private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken = default)
