@@ -159,8 +159,8 @@ public sealed class CommandRouter
                 if (!wasPlaying) message = "Deck was already marked as paused.";
                 else
                 {
-                    // This sends the same TogglePlayPause action as play does. The wasPlaying guard keeps it
-                    // from reaching a deck believed paused.
+                    // This sends the same TogglePlayPause action as play does. The wasPlaying guard
+                    // keeps it from reaching a deck believed paused.
                     ok = await _transport.SendAsync(TransportAction.TogglePlayPause, deck, cancellationToken: cancellationToken);
                     playing = ok ? false : wasPlaying;
                     nextState = ok ? "paused" : nextState;
