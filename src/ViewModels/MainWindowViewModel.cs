@@ -76,6 +76,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _platform = platform;
         SettingsStore settings = new(platform);
         _transport = platform == DjPlatform.SeratoDjPro ? new SeratoMidiTransport(settings) : new VirtualDjBridgeTransport();
+        // SeratoMidiTransport refreshes in its constructor; the bridge's status is read here.
+        if (platform == DjPlatform.VirtualDj) _transport.Refresh();
         _router = new CommandRouter(platform, settings, _transport);
         _server = new RemoteServer(platform, _router);
         _router.StateChanged += OnRouterStateChanged;

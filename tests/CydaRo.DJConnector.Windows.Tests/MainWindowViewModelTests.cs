@@ -31,11 +31,13 @@ public sealed class MainWindowViewModelTests
         Assert.EndsWith(":53732", viewModel.ManualAddress);
         Assert.Contains("VirtualDJ", await virtualDj.GetStringAsync("/"));
         await Assert.ThrowsAsync<HttpRequestException>(() => serato.GetStringAsync("/"));
+        viewModel.RunSetupCommand.Execute(null);
         window.Close();
         await Assert.ThrowsAsync<HttpRequestException>(() => virtualDj.GetStringAsync("/"));
 
         var (next, nextViewModel) = Open(null);
         Assert.True(nextViewModel.IsVirtualDjMode);
+        Assert.All([nextViewModel.SetupStatus, nextViewModel.ConnectionDetail], status => Assert.Equal("VirtualDJ bridge installed. Keep VirtualDJ open during the event.", status));
         next.Close();
     }
 
