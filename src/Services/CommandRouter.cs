@@ -98,12 +98,13 @@ public sealed class CommandRouter
 
     public void SetExpectedPlaying(bool playing, DeckSide deck)
     {
+        string state;
         lock (_lock)
         {
             _playing[deck] = playing;
-            _states[deck] = playing ? "playing" : "paused";
+            state = _states[deck] = playing ? "playing" : "paused";
         }
-        Notify($"{deck} deck state marked {(playing ? "playing" : "paused")}.", _states[deck]);
+        Notify($"{deck} deck state marked {(playing ? "playing" : "paused")}.", state);
     }
 
     public async Task<CommandResult?> HandleVolumeAsync(

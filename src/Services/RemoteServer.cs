@@ -11,7 +11,7 @@ public sealed class RemoteServer : IDisposable
 {
     /// <summary>
     /// Web defaults read property names case-insensitively and write camelCase, so "code", "script"
-    /// (or "text") and "deck" bind to the records below.
+    /// and "deck" bind to the records below.
     /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly DjPlatform _platform;
@@ -40,7 +40,13 @@ public sealed class RemoteServer : IDisposable
             _ = AcceptLoopAsync(_cancellation.Token);
             StatusChanged?.Invoke("Remote server ready. Allow access on private networks if Windows asks.");
         }
-        catch (Exception exception) { StatusChanged?.Invoke("Remote server could not start: " + exception.Message); }
+        catch (Exception exception)
+        {
+            // The failed listener is let go, so a later Start tries again.
+            _listener?.Stop();
+            _listener = null;
+            StatusChanged?.Invoke("Remote server could not start: " + exception.Message);
+        }
     }
 
     public void Stop()
@@ -128,11 +134,9 @@ public sealed class RemoteServer : IDisposable
             if (request.Body.Length > 200000)
                 return HttpResponse.Json(400, new { success = false, message = "The wedding script is too large." });
             var value = request.ReadJson<ScriptRequest>();
-            // The script arrives as "script" or, as the self-test posts it, "text". An absent field
-            // is refused, but an empty string is saved.
-            var script = value?.Script ?? value?.Text;
-            if (script is null) return HttpResponse.Json(400, new { success = false, message = "The wedding script could not be saved." });
-            var revision = _router.UpdateWeddingScript(script);
+            // An absent script field is refused, but an empty string is saved.
+            if (value?.Script is null) return HttpResponse.Json(400, new { success = false, message = "The wedding script could not be saved." });
+            var revision = _router.UpdateWeddingScript(value.Script);
             return HttpResponse.Json(200, new { success = true, revision, message = "Wedding script sent to paired devices." });
         }
 
@@ -219,7 +223,7 @@ public sealed class RemoteServer : IDisposable
     }
 
     private sealed record PairRequest(string? Code);
-    private sealed record ScriptRequest(string? Script, string? Text);
+    private sealed record ScriptRequest(string? Script);
     private sealed record CommandRequest(string? Command, string? Deck, int? Percent);
 
     /// <summary>

@@ -91,7 +91,7 @@ public static class SelfTestRunner
         client.DefaultRequestHeaders.Authorization = new("Bearer", token);
         Require((await client.GetAsync("/api/status")).IsSuccessStatusCode, $"{platform} status endpoint");
         Require((await PostJsonAsync(client, "/api/command", new { command = "stop", deck = "left" })).IsSuccessStatusCode, $"{platform} command endpoint");
-        Require((await PostJsonAsync(client, "/api/script", new { text = "Wedding entrance\n[CUE] First dance" })).IsSuccessStatusCode, $"{platform} script save endpoint");
+        Require((await PostJsonAsync(client, "/api/script", new { script = "Wedding entrance\n[CUE] First dance" })).IsSuccessStatusCode, $"{platform} script save endpoint");
         Require((await client.GetStringAsync("/api/script")).Contains("[CUE] First dance", StringComparison.Ordinal), $"{platform} script read endpoint");
     }
 

@@ -58,13 +58,13 @@ public sealed class SettingsStore
     {
         try
         {
-            // Any read or parse error falls back to defaults. That drops stored tokens and the
-            // script, and triggers a new pairing code.
+            // A parse error falls back to defaults, which triggers a new pairing code. A read error
+            // is thrown, so a locked or unreadable file is never saved over.
             return File.Exists(Path)
                 ? JsonSerializer.Deserialize<PlatformSettings>(File.ReadAllText(Path), JsonOptions) ?? new()
                 : new();
         }
-        catch { return new(); }
+        catch (JsonException) { return new(); }
     }
 
     private void Save()

@@ -63,6 +63,21 @@ public sealed class RemoteServerTests : IDisposable
         Assert.Equal(HttpStatusCode.NotFound, (await phone.GetAsync("/api/status/")).StatusCode);
     }
 
+    [Fact]
+    public async Task AServerThatCouldNotStartStartsOnceThePortIsFree()
+    {
+        using RemoteServer second = new(DjPlatform.VirtualDj, _router);
+        List<string> statuses = [];
+        second.StatusChanged += statuses.Add;
+        second.Start();
+        _server.Stop();
+        second.Start();
+        Assert.StartsWith("Remote server could not start", statuses[0]);
+        Assert.StartsWith("Remote server ready", statuses[1]);
+        using HttpClient anonymous = TestSetup.Client(Port);
+        Assert.Contains("VirtualDJ", await anonymous.GetStringAsync("/"));
+    }
+
     private static async Task<JsonDocument> ReadAsync(HttpResponseMessage response)
     {
         response.EnsureSuccessStatusCode();

@@ -7,7 +7,7 @@ namespace CydaRo.DJConnector.Windows.Tests;
 public sealed class SettingsTests
 {
     [Fact]
-    public void AnUnreadableOrInvalidStoreGetsAFreshPairingCode()
+    public void AnInvalidStoreGetsAFreshPairingCodeButALockedOneIsNotSavedOver()
     {
         string folder = Path.Combine(TestSetup.Home, "settings", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
@@ -23,6 +23,11 @@ public sealed class SettingsTests
         Assert.Matches("^[0-9]{6}$", fromShortCode.State.PairingCode);
         Assert.Equal(["kept"], fromShortCode.State.PairedTokens);
         Assert.Equal("Vows", fromShortCode.State.WeddingScript);
+
+        string before = File.ReadAllText(shortCode);
+        using (new FileStream(shortCode, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Throws<IOException>(() => new SettingsStore(DjPlatform.VirtualDj, shortCode));
+        Assert.Equal(before, File.ReadAllText(shortCode));
     }
 
     [Fact]
