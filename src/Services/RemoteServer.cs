@@ -109,10 +109,10 @@ public sealed class RemoteServer : IDisposable
         {
             var value = request.ReadJson<PairRequest>();
             // A missing body or missing code is treated as an empty code and gets a 403.
-            var pairedRole = value is null ? null : _router.Pair(value.Code ?? "");
-            return pairedRole is null
+            var token = value is null ? null : _router.Pair(value.Code ?? "");
+            return token is null
                 ? HttpResponse.Json(403, new { success = false, message = "That pairing code is not correct." })
-                : HttpResponse.Json(200, new { success = true, token = pairedRole, leftState = _router.ExpectedState(DeckSide.Left), rightState = _router.ExpectedState(DeckSide.Right), leftVolume = _router.ExpectedVolume(DeckSide.Left), rightVolume = _router.ExpectedVolume(DeckSide.Right), scriptRevision = _router.WeddingScriptSnapshot().Revision, message = "Paired with the " + ProductInfo.PlatformName(_platform) + " connector." });
+                : HttpResponse.Json(200, new { success = true, token, leftState = _router.ExpectedState(DeckSide.Left), rightState = _router.ExpectedState(DeckSide.Right), leftVolume = _router.ExpectedVolume(DeckSide.Left), rightVolume = _router.ExpectedVolume(DeckSide.Right), scriptRevision = _router.WeddingScriptSnapshot().Revision, message = "Paired with the " + ProductInfo.PlatformName(_platform) + " connector." });
         }
 
         // Every route below this check needs a paired bearer token, so the pairing route and the

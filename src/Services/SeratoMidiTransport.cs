@@ -91,11 +91,11 @@ public sealed class SeratoMidiTransport : ICommandTransport
         if (action == TransportAction.SetVolume)
         {
             // Volume uses controller 20 for the left deck and 21 for the right.
-            int channel = deck == DeckSide.Left ? 20 : 21;
+            int controller = deck == DeckSide.Left ? 20 : 21;
             // Scales 0–100 to 0–127. A null value means 100, giving 127. 50 gives 63.5, which
             // rounds to even: 64. Values outside the range are clamped, so 150 gives 127.
             int controlValue = Math.Clamp((int)Math.Round((value ?? 100) / 100d * 127d), 0, 127);
-            _output.Send(MidiMessage.ChangeControl(channel, controlValue, MidiChannel).RawData);
+            _output.Send(MidiMessage.ChangeControl(controller, controlValue, MidiChannel).RawData);
             return true;
         }
 

@@ -69,7 +69,7 @@ public sealed class VirtualDjBridgeTransport : ICommandTransport
         // and ignored.
         string requestId = Guid.NewGuid().ToString("N").ToUpperInvariant();
         // The bridge numbers the decks 1 (left) and 2 (right).
-        int channel = deck == DeckSide.Left ? 1 : 2;
+        int deckNumber = deck == DeckSide.Left ? 1 : 2;
         string name = action switch
         {
             TransportAction.TogglePlayPause => "play-pause",
@@ -80,7 +80,7 @@ public sealed class VirtualDjBridgeTransport : ICommandTransport
         };
         // Five LF-terminated lines: header, request ID, deck, action name, value (0 when null).
         // UTF-8 is written without a BOM so the header line matches exactly.
-        string content = $"CYDARO_DJ_CONNECTOR_COMMAND_V1\n{requestId}\n{channel}\n{name}\n{value ?? 0}\n";
+        string content = $"CYDARO_DJ_CONNECTOR_COMMAND_V1\n{requestId}\n{deckNumber}\n{name}\n{value ?? 0}\n";
         // The command is written to a temp file and then moved into place, so the bridge never
         // reads a half-written command.
         string temporary = AppPaths.BridgeCommandPath + ".tmp";
