@@ -7,8 +7,8 @@ using CydaRo.DJConnector.Windows.Models;
 namespace CydaRo.DJConnector.Windows.Services;
 
 /// <summary>
-/// This build counts as version 1.0.0, build 1. The same numbers are repeated in the messages and
-/// the support link.
+/// This build counts as ProductInfo's version and build. The same numbers appear in the messages
+/// and the support link.
 /// </summary>
 public sealed class UpdateService
 {
@@ -32,14 +32,14 @@ public sealed class UpdateService
                 new JsonSerializerOptions(JsonSerializerDefaults.Web),
                 cancellationToken)
                 ?? throw new InvalidOperationException();
-            // Any manifest build above 1 counts as newer. The download link may be null if the
-            // manifest leaves it out.
-            return manifest.LatestBuild > 1
+            // Any manifest build above this build counts as newer. The download link may be null
+            // if the manifest leaves it out.
+            return manifest.LatestBuild > ProductInfo.Build
                 ? new UpdateCheckResult(
                     $"Version v{manifest.LatestVersion} (Build {manifest.LatestBuild}) is available.",
                     manifest.DownloadUrl)
                 : new UpdateCheckResult(
-                    "You’re up to date with v1.0.0 (Build 1).",
+                    $"You’re up to date with v{ProductInfo.Version} (Build {ProductInfo.Build}).",
                     null);
         }
         catch
@@ -56,8 +56,8 @@ public sealed class UpdateService
     public static void Open(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
     public string SupportUrl =>
-        $"https://vendor.example/contact-support.php?product={Uri.EscapeDataString("dj-connector")}" +
-        "&version=1.0.0&build=1&platform=windows&source=in-app";
+        $"https://vendor.example/contact-support.php?product={Uri.EscapeDataString(ProductInfo.SupportProduct)}" +
+        $"&version={ProductInfo.Version}&build={ProductInfo.Build}&platform=windows&source=in-app";
 
     private sealed class UpdateManifest
     {
