@@ -1,8 +1,5 @@
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using System.Collections.Concurrent;
-using CydaRo.DJConnector.Windows.Models;
 
 namespace CydaRo.DJConnector.Windows.Services;
 

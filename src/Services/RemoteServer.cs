@@ -87,8 +87,7 @@ public sealed class RemoteServer : IDisposable
             {
                 var request = await ReadRequestAsync(client.GetStream(), cancellationToken);
                 var response = request is null ? HttpResponse.Json(400, new { success = false, message = "Bad request." }) : await RouteAsync(request, cancellationToken);
-                var bytes = response.Encode();
-                await client.GetStream().WriteAsync(bytes, cancellationToken);
+                await client.GetStream().WriteAsync(response.Encode(), cancellationToken);
             }
             catch (Exception exception) { StatusChanged?.Invoke("Remote request failed: " + exception.Message); }
         }
@@ -235,9 +234,8 @@ public sealed class RemoteServer : IDisposable
         NetworkInterface.GetAllNetworkInterfaces()
             .Where(item => item.OperationalStatus == OperationalStatus.Up && item.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .SelectMany(item => item.GetIPProperties().UnicastAddresses.Select(address => (Interface: item, Address: address.Address)))
-            .Where(item => item.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(item.Address))
+            .Where(item => item.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(item.Address))
             .OrderBy(item => item.Interface.NetworkInterfaceType != NetworkInterfaceType.Wireless80211 ? 1 : 0)
-            .ToList()
             .FirstOrDefault().Address?.ToString();
 
     public void Dispose() => Stop();
